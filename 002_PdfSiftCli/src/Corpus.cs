@@ -403,7 +403,7 @@ internal static class Corpus
     /// <summary>
     /// A field is quoted only when it contains a comma.
     /// </summary>
-    private static string Csv(string s) => s.Contains(',') ? $"\"{s}\"" : s;
+    internal static string Csv(string s) => s.Contains(',') ? $"\"{s}\"" : s;
 
     private static string Brief(IReadOnlyList<int> xs)
         => xs.Count <= 12 ? string.Join(" + ", xs) : $"{string.Join(" + ", xs.Take(6))} + … 共 {xs.Count} 张";
@@ -467,7 +467,7 @@ internal static class Corpus
         try { GlobalFontSettings.FontResolver = new WindowsFontResolver(); } catch { }
         // SimHei is used so the Chinese text renders. Arial is the fallback when that font file is
         // absent or cannot be constructed.
-        _family = File.Exists(@"C:\Windows\Fonts\simhei.ttf") ? "SimHei" : "Arial";
+        _family = File.Exists(WindowsFontResolver.Map["SimHei"]) ? "SimHei" : "Arial";
         try { _ = new XFont(_family, 10); } catch { _family = "Arial"; }
     }
     /// <summary>

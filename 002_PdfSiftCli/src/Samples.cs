@@ -43,7 +43,7 @@ internal static class Samples
         {
             GlobalFontSettings.FontResolver = new WindowsFontResolver();
 
-            _fontFamily = File.Exists(@"C:\Windows\Fonts\simhei.ttf") ? "SimHei" : "Arial";
+            _fontFamily = File.Exists(WindowsFontResolver.Map["SimHei"]) ? "SimHei" : "Arial";
             // Building one font here forces the resolver to run now, so a failure lands in the
             // catch and falls back to Arial.
             _ = new XFont(_fontFamily, 10);

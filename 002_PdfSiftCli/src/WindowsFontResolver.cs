@@ -7,13 +7,17 @@ namespace PdfSift.Cli;
 /// </summary>
 internal sealed class WindowsFontResolver : IFontResolver
 {
-    private static readonly Dictionary<string, string> Map =
+    // 字体目录：环境变量 PDFSIFT_FONTS，默认 Windows 字体目录。
+    private static readonly string FontDir =
+        Environment.GetEnvironmentVariable("PDFSIFT_FONTS") is { Length: > 0 } dir ? dir : @"C:\Windows\Fonts";
+
+    internal static readonly Dictionary<string, string> Map =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["SimHei"] = @"C:\Windows\Fonts\simhei.ttf",
-            ["Arial"] = @"C:\Windows\Fonts\arial.ttf",
-            ["Times New Roman"] = @"C:\Windows\Fonts\times.ttf",
-            ["Courier New"] = @"C:\Windows\Fonts\cour.ttf",
+            ["SimHei"] = Path.Combine(FontDir, "simhei.ttf"),
+            ["Arial"] = Path.Combine(FontDir, "arial.ttf"),
+            ["Times New Roman"] = Path.Combine(FontDir, "times.ttf"),
+            ["Courier New"] = Path.Combine(FontDir, "cour.ttf"),
         };
 
     public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)

@@ -231,7 +231,7 @@ public static class DocumentPatterns
                System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
 
     /// <summary>“第3页，共5页”“Page 1 of 2”。</summary>
-    public static (int? Current, int? Total) ExtractPageLabel(string text)
+    public static (int? PageNumber, int? PageCount) ExtractPageLabel(string text)
     {
         // “2/3”最弱：只在中英文写法都没有时才用，且总页数不超过 50。
         var m = LabelCn.Match(text);
