@@ -64,7 +64,7 @@ public partial class App : Application
             Log("STARTUP-ERROR " + ex);
             // In shot mode no dialog is shown, so an unattended run records the error only in the
             // log and exits with code 1.
-            if (!e.Args.Contains("--shot"))
+            if (!e.Args.Contains("--shot") && !e.Args.Contains("--shot-feedback"))
                 MessageBox.Show(ex.Message, "启动失败");
             Shutdown(1);
         }

@@ -22,8 +22,9 @@ internal static class Corpus
     public static int Run(string[] args)
     {
         Console.OutputEncoding = Encoding.UTF8;
-        // The source directory is the first argument that does not start with '-'.
-        var src = args.FirstOrDefault(a => !a.StartsWith('-') && a != "-o");
+        // The source directory is the first argument that does not start with '-' and is not the
+        // value of -o/--out.
+        var src = args.Where((a, i) => !a.StartsWith('-') && (i == 0 || args[i - 1] is not ("-o" or "--out"))).FirstOrDefault();
         var outDir = "out/corpus";
         // The loop stops one short of the end so that args[i + 1] always exists. If "-o" or
         // "--out" appears more than once, the last one wins.
@@ -40,7 +41,8 @@ internal static class Corpus
 
         // Sorting by file name, ignoring case, keeps the real-page indexes used below stable
         // between runs. IsReadable only requires that the file can be opened and is not empty. A
-        // file that fails to parse as a PDF is skipped later, in Materialize.
+        // file that fails to parse as a PDF is skipped later, in Materialize, and its entries are
+        // dropped.
         var real = Directory.GetFiles(src, "*.pdf").Where(IsReadable)
             .OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -200,7 +202,7 @@ internal static class Corpus
     private static Bundle Materialize(string name, string path, List<Entry> entries)
     {
         using var dst = new PdfDocument();
-        foreach (var e in entries)
+        foreach (var e in entries.ToList())
         {
             if (e.Kind == "real" && e.SourcePath is not null)
             {
@@ -213,6 +215,7 @@ internal static class Corpus
                 catch (Exception ex)
                 {
                     Console.WriteLine($"  ! 跳过 {Path.GetFileName(e.SourcePath)}：{ex.GetType().Name}");
+                    entries.Remove(e);  // 没有这一页，也就不期望它
                 }
             }
             else if (e.Doc is not null)
@@ -244,7 +247,7 @@ internal static class Corpus
             var last = p == spec.Pages - 1;
             var page = doc.AddPage();
             page.Size = PdfSharp.PageSize.A4;
-            var gfx = XGraphics.FromPdfPage(page);
+            using var gfx = XGraphics.FromPdfPage(page);
             var width = page.Width.Point;
 
             var y = 52.0;

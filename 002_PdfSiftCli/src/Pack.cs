@@ -13,9 +13,9 @@ internal static class Pack
     /// <summary>用法见 <see cref="Program.Usage"/>。</summary>
     public static int Run(string[] args)
     {
-        // Takes the first argument that does not start with '-'. The value after -o is not
-        // excluded, so "-o out.pdf dir" would pick out.pdf as the directory.
-        var dir = args.FirstOrDefault(a => !a.StartsWith('-') && a != "-o");
+        // Takes the first argument that does not start with '-' and is not the value of -o/--out,
+        // so "-o out.pdf dir" picks dir.
+        var dir = args.Where((a, i) => !a.StartsWith('-') && (i == 0 || args[i - 1] is not ("-o" or "--out"))).FirstOrDefault();
         string? outPath = null;
         // Stops one short of the end so that args[i + 1] always exists. A trailing -o with no
         // value is ignored, and if -o is given twice the last one wins.

@@ -160,7 +160,7 @@ internal static class Samples
     {
         var page = doc.AddPage();
         page.Size = PdfSharp.PageSize.A4;
-        var g = XGraphics.FromPdfPage(page);
+        using var g = XGraphics.FromPdfPage(page);
 
         double x = 60;
         double y = 60;

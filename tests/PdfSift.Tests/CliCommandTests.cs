@@ -1,5 +1,9 @@
 using System.Security.Cryptography;
 using PdfSift.Core.Licensing;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace PdfSift.Tests;
@@ -144,6 +148,12 @@ public class CliCommandTests(SampleSet samples) : IClassFixture<SampleSet>
         Assert.Equal(0, code);
         Assert.Equal(6, output.Split("  PASS ").Length - 1);
         Assert.True(File.Exists(Path.Combine(outDir, "manifest.csv")));
+
+        // 读不了的文件不进语料，也不再占期望的页：只有 D 组因 5 份轮换把同一张排到相邻两页而 FAIL
+        File.WriteAllText(Path.Combine(src, "zz_broken.pdf"), "not a pdf");
+        (code, output) = CliRunner.Run("corpus", src, "-o", CliRunner.TempDir());
+        Assert.Equal(2, code);
+        Assert.Equal(5, output.Split("  PASS ").Length - 1);
     }
 
     [Fact]
@@ -153,6 +163,16 @@ public class CliCommandTests(SampleSet samples) : IClassFixture<SampleSet>
         Assert.Equal(0, code);
         Assert.Contains("第 4 页", output);
         Assert.Contains("发票号码：24319999", output);
+
+        // 同一行后一个词底边高出 1pt：行内仍按从左到右拼
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("Invoice", 12, new PdfPoint(60, 700), font);
+        page.AddText("24310001", 12, new PdfPoint(140, 701), font);
+        var path = Path.Combine(CliRunner.TempDir(), "baseline.pdf");
+        File.WriteAllBytes(path, builder.Build());
+        Assert.Contains("Invoice 24310001", CliRunner.Run("text", path).Output);
     }
 
     [Fact]

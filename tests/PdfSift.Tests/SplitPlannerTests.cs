@@ -78,6 +78,15 @@ public class SplitPlannerTests
     }
 
     [Fact]
+    public void PageCap_PagesPastSixtyStartANewSegmentInsteadOfBeingDropped()
+    {
+        var plan = Plan(Enumerable.Range(0, 75).Select(_ => Page(lines: 1)).ToArray());
+        Assert.Equal("0-59 60-74", Ranges(plan));
+        Assert.Equal(0.45, plan.Segments[1].Confidence);
+        Assert.False(plan.IsReliable);
+    }
+
+    [Fact]
     public void Segment_TakesFirstDateAndTheLastPagesPrimaryAmount()
     {
         var plan = Plan(Page(dates: ["2026-09-01", "2026-09-02"], primary: 10m), Page(dates: ["2026-09-30"], primary: 99m));

@@ -49,11 +49,11 @@ public sealed class SplitPlanner
         foreach (var segment in segments)
         {
             var start = segment.StartPage;
-            // Every StartPage comes from starts, and each start already has entries in all three
-            // dictionaries, so these lookups always find a key.
-            segment.Confidence = confidence[start];
-            segment.Strategy = strategyOf[start];
-            segment.Reasons.AddRange(reasonOf[start]);
+            // A StartPage with no entry here was added by the page cap in BuildSegments; it gets a
+            // low confidence so that it goes to manual review.
+            segment.Confidence = confidence.GetValueOrDefault(start, 0.45);
+            segment.Strategy = strategyOf.GetValueOrDefault(start, SplitStrategy.Fallback);
+            segment.Reasons.AddRange(reasonOf.GetValueOrDefault(start) ?? [$"上一段超过 {MaxPagesPerDocument} 页，强制截断"]);
         }
 
         // 取占比最高的那个策略作为整体策略
@@ -142,22 +142,25 @@ public sealed class SplitPlanner
             return [];
         }
 
-        var segments = new List<Segment>(starts.Count);
-        for (var segIdx = 0; segIdx < starts.Count; segIdx++)
+        var cuts = starts.ToList();
+        var segments = new List<Segment>(cuts.Count);
+        for (var segIdx = 0; segIdx < cuts.Count; segIdx++)
         {
             // Clamping keeps indices inside the page range; if the next start is not after this
             // one, the end is pinned to begin, giving a one-page segment. For example, starts [0,
             // 3] over 5 pages give pages 0–2 and 3–4.
-            var begin = Math.Clamp(starts[segIdx], 0, pages.Count - 1);
-            var end = segIdx + 1 < starts.Count
-                ? Math.Clamp(starts[segIdx + 1] - 1, begin, pages.Count - 1)
+            var begin = Math.Clamp(cuts[segIdx], 0, pages.Count - 1);
+            var end = segIdx + 1 < cuts.Count
+                ? Math.Clamp(cuts[segIdx + 1] - 1, begin, pages.Count - 1)
                 : pages.Count - 1;
 
-            // 防止巨型误切片
+            // 防止巨型误切片：超出的页另起一段，不丢页
             if (end - begin + 1 > MaxPagesPerDocument)
             {
-                // For example, begin 10 with 75 remaining pages gives end 69, which is 60 pages.
+                // For example, begin 10 with 75 remaining pages gives end 69, which is 60 pages,
+                // and pages 70–84 start the next segment.
                 end = begin + MaxPagesPerDocument - 1;
+                cuts.Insert(segIdx + 1, end + 1);
             }
 
             var segment = BuildSegment(pages, begin, end);

@@ -100,8 +100,17 @@ public static class PageFeatureExtractor
             .ToList();
 
         var lines = new List<string>();
-        var current = new StringBuilder();
+        var current = new List<Word>();
         double? currentY = null;
+
+        // 同一行的词底边可能略有高低，排序后未必从左到右，所以成行时再按 X 排一次。
+        void Flush()
+        {
+            var sb = new StringBuilder();
+            foreach (var word in current.OrderBy(x => x.BoundingBox.Left)) AppendWord(sb, word.Text);
+            lines.Add(Normalize(sb.ToString()));
+            current.Clear();
+        }
 
         foreach (var w in words)
         {
@@ -113,24 +122,23 @@ public static class PageFeatureExtractor
             if (currentY is null)
             {
                 currentY = y;
-                current.Append(w.Text);
+                current.Add(w);
                 continue;
             }
             if (Math.Abs(currentY.Value - y) <= tol)
             {
-                AppendWord(current, w.Text);
+                current.Add(w);
             }
             else
             {
-                lines.Add(Normalize(current.ToString()));
-                current.Clear();
-                current.Append(w.Text);
+                Flush();
+                current.Add(w);
                 // The band follows the first word of each line and is not averaged, so a slowly
                 // drifting baseline starts a new line once it moves past tol.
                 currentY = y;
             }
         }
-        if (current.Length > 0) lines.Add(Normalize(current.ToString()));
+        if (current.Count > 0) Flush();
 
         // Normalize can reduce a line to empty, so empty lines are filtered out here.
         return lines.Where(l => l.Length > 0).ToList();
