@@ -1,6 +1,8 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using PdfSift.Core.Licensing;
 
 namespace PdfSift.App;
@@ -80,13 +82,13 @@ public partial class App : Application
         win.Show();
         // Waiting for idle priority lets layout and first render finish before measuring the
         // window.
-        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         await Task.Delay(300);
         var w = (int)Math.Round(win.ActualWidth);
         var h = (int)Math.Round(win.ActualHeight);
         // A window that has not laid out yet reports a tiny size; the fallback is 540x460.
         if (w < 200 || h < 200) { w = 540; h = 460; }
-        var rtb = new RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(win);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(rtb));
@@ -109,11 +111,11 @@ public partial class App : Application
         win.WarningSink = (message, title) => Log($"WARN [{title}] {message.Replace("\n", " / ")}");
         win.Show();
         // Idle wait before loading so the window is fully laid out first.
-        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         var files = loadDir == null ? (IEnumerable<string>)new[] { pdfPath }
             : Directory.GetFiles(loadDir, "*.pdf", SearchOption.TopDirectoryOnly).Take(8);
         await win.LoadForShotAsync(files, action);
-        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         await Task.Delay(500);
         if (run)
         {
@@ -124,7 +126,7 @@ public partial class App : Application
         var h = (int)Math.Round(win.ActualHeight);
         // Sizes under 200 fall back to the requested 1360x880.
         if (w < 200 || h < 200) { w = 1360; h = 880; }
-        var rtb = new RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(win);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(rtb));

@@ -56,8 +56,8 @@ public partial class FeedbackWindow : Window
         {
             // When no mail client can be started, the address is copied instead so the user can
             // still write in.
-            System.Windows.Clipboard.SetText(FeedbackEmail);
-            System.Windows.MessageBox.Show(this,
+            Clipboard.SetText(FeedbackEmail);
+            MessageBox.Show(this,
                 $"没能打开邮件客户端，反馈邮箱已复制：\n{FeedbackEmail}\n\n可以直接发邮件给我们。",
                 "反馈");
         }
@@ -76,7 +76,7 @@ public partial class FeedbackWindow : Window
 
     private void CopyEmail_Click(object sender, RoutedEventArgs e)
     {
-        System.Windows.Clipboard.SetText(FeedbackEmail);
+        Clipboard.SetText(FeedbackEmail);
         if (sender is System.Windows.Controls.Button b)
         {
             b.Content = "已复制";

@@ -1,3 +1,7 @@
+using PdfSift.Core.Analysis;
+using PdfSift.Core.Extraction;
+using PdfSift.Core.Output;
+
 namespace PdfSift.Cli;
 
 /// <summary>
@@ -57,8 +61,8 @@ internal static class Regress
         {
             try
             {
-                var pages = PdfSift.Core.Extraction.PageFeatureExtractor.Extract(file);
-                var plan = new PdfSift.Core.Analysis.SplitPlanner().Plan(pages);
+                var pages = PageFeatureExtractor.Extract(file);
+                var plan = new SplitPlanner().Plan(pages);
 
                 // One source file can contribute several numbers, or none. The expected number set
                 // is therefore not one entry per file.
@@ -90,11 +94,11 @@ internal static class Regress
             return 2;
         }
 
-        var packedFeatures = PdfSift.Core.Extraction.PageFeatureExtractor.Extract(packed);
-        var packedPlan = new PdfSift.Core.Analysis.SplitPlanner().Plan(packedFeatures);
+        var packedFeatures = PageFeatureExtractor.Extract(packed);
+        var packedPlan = new SplitPlanner().Plan(packedFeatures);
 
-        var result = PdfSift.Core.Output.PdfSplitter.Execute(packed, packedPlan,
-            new PdfSift.Core.Output.SplitOptions { OutputDirectory = splitDir, Overwrite = true });
+        var result = PdfSplitter.Execute(packed, packedPlan,
+            new SplitOptions { OutputDirectory = splitDir, Overwrite = true });
 
         var ctx = new Ctx { failures = [], assertions = 0 };
 
@@ -117,10 +121,10 @@ internal static class Regress
         var producedNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in result.WrittenFiles)
         {
-            var pages = PdfSift.Core.Extraction.PageFeatureExtractor.Extract(file);
+            var pages = PageFeatureExtractor.Extract(file);
             Check(pages.Count > 0, $"{Path.GetFileName(file)} 是空文件", ref ctx);
 
-            var plan = new PdfSift.Core.Analysis.SplitPlanner().Plan(pages);
+            var plan = new SplitPlanner().Plan(pages);
             // Only the first segment's number is taken from each output file. Extra numbers on a
             // re-split are ignored.
             var number = plan.Segments.FirstOrDefault()?.DocumentNumber;
