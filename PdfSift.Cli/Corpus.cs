@@ -1,3 +1,4 @@
+using System.Text;
 using PdfSift.Core.Analysis;
 using PdfSift.Core.Extraction;
 using PdfSift.Core.Models;
@@ -7,8 +8,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 
 namespace PdfSift.Cli;
-
-using System.Text;
 
 /// <summary>
 /// 用真实发票页面拼装"整月归档 PDF"，并逐一校验切分结果。
@@ -96,7 +95,7 @@ internal static class Corpus
         return Materialize("A_带页码", Path.Combine(outDir, "A_带页码.pdf"), entries);
     }
 
-    /// <summary>带"续页"标记的单据：兼容性场景 05–07 式样。标记**只出现在第二页**。</summary>
+    /// <summary>带"续页"标记的单据：标记**只出现在第二页**。</summary>
     private static Bundle BuildContinuation(string outDir, List<string> real)
     {
         var docs = new[]
@@ -238,8 +237,7 @@ internal static class Corpus
         var perPage = Math.Max(1, (int)Math.Ceiling((double)spec.Items.Length / Math.Max(1, spec.Pages - 1)));
         // The per-page subtotal is the total amount split evenly and rounded to cents. For
         // example, 418.60 over 4 pages gives 104.65.
-        var lines = spec.Amount / spec.Pages;
-        lines = Math.Round(lines, 2);
+        var subtotal = Math.Round(spec.Amount / spec.Pages, 2);
 
         for (var p = 0; p < spec.Pages; p++)
         {
@@ -303,7 +301,7 @@ internal static class Corpus
             if (!last)
             {
                 gfx.DrawString("小计", F(8.5), XBrushes.Black, new XPoint(cols[0], bottom));
-                gfx.DrawString($"¥ {Money(lines)}", F(8.5), XBrushes.Black, new XPoint(cols[5], bottom));
+                gfx.DrawString($"¥ {Money(subtotal)}", F(8.5), XBrushes.Black, new XPoint(cols[5], bottom));
             }
             else
             {

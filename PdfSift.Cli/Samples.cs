@@ -19,7 +19,7 @@ internal static class Samples
     /// Writes the three sample PDFs whose splits Verify.Cases expects; file names and page layouts
     /// must stay in step with those cases. Returns 0 always.
     /// </summary>
-    public static int Generate(string outDir)
+    public static int Generate(string? outDir)
     {
         outDir ??= "samples";
         Directory.CreateDirectory(outDir);

@@ -98,11 +98,11 @@ internal static class Verify
                 }
             }
 
-            string pages_ = string.Join("+", n);
+            string pageCounts = string.Join("+", n);
             // A case passes only when none of its checks failed, and the exit code is 1 if any
             // case failed.
             if (problems.Count == 0)
-                Console.WriteLine($"  [PASS] {c.FileName,-20} {segs.Count} 份 ({pages_} 页)  策略 {plan.Strategy}  可信度 {plan.Confidence:P0}");
+                Console.WriteLine($"  [PASS] {c.FileName,-20} {segs.Count} 份 ({pageCounts} 页)  策略 {plan.Strategy}  可信度 {plan.Confidence:P0}");
             else
             {
                 filesWithProblems++;

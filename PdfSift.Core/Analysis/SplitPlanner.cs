@@ -10,7 +10,7 @@ namespace PdfSift.Core.Analysis;
 /// 2. <b>强证据优先</b>：「页码显示第 1 页 / 共 N 页」是发票原件自带的硬信息，优先级最高。
 ///    版式启发式只用来补齐没有页码信息的后续页。
 /// 3. <b>诚实的置信度</b>：每个段带置信度和原因，便于人工确认。
-/// 4. 纯逻辑、无 I/O，便于离线评测（<see cref="Evaluation.SplitEvaluator"/>），评测是迭代的指南针。
+/// 4. 纯逻辑、无 I/O，便于离线评测，评测是迭代的指南针。
 /// </summary>
 public sealed class SplitPlanner
 {
