@@ -21,9 +21,7 @@ internal static class Corpus
     public static int Run(string[] args)
     {
         Console.OutputEncoding = Encoding.UTF8;
-        // The source directory is the first argument that does not start with '-' and is not the
-        // value of -o/--out.
-        var src = args.Where((a, i) => !a.StartsWith('-') && (i == 0 || args[i - 1] is not ("-o" or "--out"))).FirstOrDefault();
+        var src = Pack.SourceDir(args);
         var outDir = "out/corpus";
         // The loop stops one short of the end so that args[i + 1] always exists. If "-o" or
         // "--out" appears more than once, the last one wins.

@@ -13,9 +13,7 @@ internal static class Pack
     /// <summary>用法见 <see cref="Program.Usage"/>。</summary>
     public static int Run(string[] args)
     {
-        // Takes the first argument that does not start with '-' and is not the value of -o/--out,
-        // so "-o out.pdf dir" picks dir.
-        var dir = args.Where((a, i) => !a.StartsWith('-') && (i == 0 || args[i - 1] is not ("-o" or "--out"))).FirstOrDefault();
+        var dir = SourceDir(args);
         string? outPath = null;
         // Stops one short of the end so that args[i + 1] always exists. A trailing -o with no
         // value is ignored, and if -o is given twice the last one wins.
@@ -92,4 +90,11 @@ internal static class Pack
 
         return 0;
     }
+
+    /// <summary>
+    /// Takes the first argument that does not start with '-' and is not the value of -o/--out,
+    /// so "-o out.pdf dir" picks dir. Corpus reads its source folder the same way.
+    /// </summary>
+    internal static string? SourceDir(string[] args)
+        => args.Where((a, i) => !a.StartsWith('-') && (i == 0 || args[i - 1] is not ("-o" or "--out"))).FirstOrDefault();
 }
